@@ -23,8 +23,9 @@ namespace TelviVan
 		public EntryView(App app, string code)
 		{
 			this.app = app;
-			// An invalid starting code becomes an empty one.
-			Code = Codes.Valid(code) ? code : "";
+			// A starting code that is no beginning of a valid one becomes empty; a digit typed on a
+			// result starts the new code.
+			Code = Codes.Valid(code.PadRight(4, '0')) ? code : "";
 		}
 
 		public override float Layout(Graphics g, float width, float top)
@@ -69,9 +70,9 @@ namespace TelviVan
 			verify.Label = busy ? "Doğrulanıyor…" : "Doğrula";
 			verify.FontSize = busy ? 15 : 19;
 			erase.Enabled = !busy;
-			// Buttons styled Dark are locked while a verify is running.
+			// The pad's digit keys are locked while a verify is running.
 			foreach (Btn b in Buttons)
-				if (b.Style == BtnStyle.Dark) b.Enabled = !busy;
+				if (b.Style == BtnStyle.Key) b.Enabled = !busy;
 		}
 
 		public override void Paint(Graphics g, float width, float top)
