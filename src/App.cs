@@ -186,8 +186,12 @@ namespace TelviVan {
         }
 
         public void OpenPanel() {
-            // If the browser can't be started, the panel stays open.
-            try { Process.Start(new ProcessStartInfo(api.Base + "/panel") { UseShellExecute = true }); } catch (Exception) { return; }
+            // If the browser can't be started, the panel stays open. Mono cannot shell-open an
+            // address, so off Windows it goes to xdg-open.
+            ProcessStartInfo browser = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(api.Base + "/panel") { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", "\"" + api.Base + "/panel\"");
+            try { Process.Start(browser); } catch (Exception) { return; }
             Collapse(false);
         }
 

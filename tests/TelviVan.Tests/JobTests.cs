@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -162,6 +165,70 @@ namespace TelviVan.Tests
                 foreach (int pid in Running(copy)) Process.GetProcessById(pid).Kill();
                 Directory.Delete(Store.Folder, true);
             }
+        }
+
+        [Fact]
+        public void TheBusinessPanelOpensInTheBrowserAndThePanelCollapses()
+        {
+            // A browser stand-in on PATH writes down the address it was asked to open.
+            string opened = Path.Combine(server.Folder, "opened");
+            File.WriteAllText(Path.Combine(server.Folder, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(server.Folder, "xdg-open") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", server.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+            using (Till till = new Till(server.Url))
+            {
+                till.SignIn(server);
+                till.Click("İşletme Panelini aç");
+                Wait.Until(() => File.Exists(opened));
+                Assert.Equal(server.Url + "/panel", File.ReadAllText(opened).Trim());
+                Assert.False(UiThread.Run(() => till.Panel.Visible));
+            }
+        }
+
+        [Fact]
+        public void PillOpensThePanelAndIdleOrACountdownCollapsesIt()
+        {
+            using (Till till = new Till(server.Url))
+            {
+                till.SignIn(server);
+                UiThread.Run(() => { for (int i = 0; i < 360; i++) till.Panel.Current.Tick(); });
+                Assert.False(UiThread.Run(() => till.Panel.Visible));
+                UiThread.Run(() =>
+                {
+                    MethodInfo down = typeof(PillForm).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                    MethodInfo up = typeof(PillForm).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
+                    MouseEventArgs left = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
+                    down.Invoke(till.Pill, new object[] { left });
+                    up.Invoke(till.Pill, new object[] { left });
+                });
+                Assert.IsType<EntryView>(till.Current);
+                till.Check("1111");
+                UiThread.Run(() => { for (int i = 0; i < 80; i++) till.Panel.Current.Tick(); });
+                Assert.False(UiThread.Run(() => till.Panel.Visible));
+                Assert.True(UiThread.Run(() => till.Pill.Visible));
+            }
+        }
+
+        [Fact]
+        public void TheSessionAndSettingsSurviveARestartAndBrokenFilesReadAsNone()
+        {
+            string suffix;
+            using (Till till = new Till(server.Url))
+            {
+                till.SignIn(server);
+                suffix = Store.Suffix;
+                Store.SaveSettings(new Dictionary<string, object> { { "x", 40 }, { "y", 50 } });
+            }
+            using (Till again = new Till(server.Url, suffix))
+            {
+                Assert.Equal(new Point(40, 50), UiThread.Run(() => again.Pill.Location));
+                UiThread.Run(() => again.App.Expand());
+                Assert.IsType<EntryView>(again.Current);
+            }
+            File.WriteAllText(Path.Combine(Store.Folder, "cihaz.dat"), "bozuk");
+            File.WriteAllText(Path.Combine(Store.Folder, "ayarlar.json"), "{bozuk");
+            Assert.Null(Store.LoadSession());
+            Assert.Empty(Store.LoadSettings());
         }
 
         static int[] Running(string folder)
