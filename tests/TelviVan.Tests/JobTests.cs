@@ -16,7 +16,11 @@ namespace TelviVan.Tests
     {
         readonly StandIn server = new StandIn();
 
-        public void Dispose() { server.Dispose(); }
+        public void Dispose()
+        {
+            server.Dispose();
+            Directory.Delete(Store.Folder, true);
+        }
 
         [Fact]
         public void StartShowsSignInAndASecondLaunchLeavesTheFirstRunning()
@@ -163,7 +167,6 @@ namespace TelviVan.Tests
             finally
             {
                 foreach (int pid in Running(copy)) Process.GetProcessById(pid).Kill();
-                Directory.Delete(Store.Folder, true);
             }
         }
 
