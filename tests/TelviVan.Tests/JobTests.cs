@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -78,8 +77,9 @@ namespace TelviVan.Tests
             {
                 till.SignIn(server);
                 ResultView shown = till.Check("2222");
-                Assert.Equal("mehmet", Json.Str(Json.Obj(Till.Field<System.Collections.Generic.Dictionary<string, object>>(shown, "code"), "user"), "username"));
-                Assert.NotNull(Json.Obj(Till.Field<System.Collections.Generic.Dictionary<string, object>>(shown, "code"), "deal"));
+                Dictionary<string, object> code = Till.Field<Dictionary<string, object>>(shown, "code");
+                Assert.Equal("mehmet", Json.Str(Json.Obj(code, "user"), "username"));
+                Assert.NotNull(Json.Obj(code, "deal"));
                 Assert.False(Till.Field<bool>(shown, "again"));
                 Assert.Equal(1, till.App.Today);
                 Assert.True(Till.Field<bool>(till.Check("2222"), "again"));
