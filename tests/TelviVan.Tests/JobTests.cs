@@ -83,6 +83,14 @@ namespace TelviVan.Tests
                 Assert.False(Till.Field<bool>(shown, "again"));
                 Assert.Equal(1, till.App.Today);
                 Assert.True(Till.Field<bool>(till.Check("2222"), "again"));
+                // The pad's ten digit keys are locked while a code is being checked.
+                Assert.Equal(10, UiThread.Run(() =>
+                {
+                    till.App.ShowEntry("1111");
+                    till.Panel.Current.KeyDown(Keys.Return);
+                    return till.Panel.Current.Buttons.Count(b => b.Style == BtnStyle.Key && !b.Enabled);
+                }));
+                UiThread.Until(() => till.Panel.Current is ResultView);
             }
         }
 
