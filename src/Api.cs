@@ -36,8 +36,8 @@ namespace TelviVan
             http = new HttpClient();
             // These 20 seconds cover every request, Download included.
             http.Timeout = TimeSpan.FromSeconds(20);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("TelviVan/1.0.3");
-            http.DefaultRequestHeaders.Add("X-Kasa-Version", "1.0.3");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("TelviVan/" + BuildInfo.Version);
+            http.DefaultRequestHeaders.Add("X-Kasa-Version", BuildInfo.Version);
         }
 
         public Task<ApiResult> LoginStart(string loginId, string phone, string previous)
@@ -61,8 +61,7 @@ namespace TelviVan
             var d = new Dictionary<string, object>();
             d["machine"] = Environment.MachineName;
             d["os"] = WindowsName();
-            // Keep this in step with the User-Agent and X-Kasa-Version values.
-            d["version"] = "1.0.3";
+            d["version"] = BuildInfo.Version;
             return d;
         }
 
