@@ -257,16 +257,16 @@ namespace TelviVan {
 
                     // Ayni satirda oturuyor: prefiksi, baslangictan onun genisligi kadar
                     // ilerletilmis rakamla ciziyoruz - soldan oyle eklendigi icin.
-                    float nx = g.MeasureString(prefix, digits, 1000, fmt).Width;
+                    float prefixWidth = g.MeasureString(prefix, digits, 1000, fmt).Width;
                     // Centres the text line vertically in the box.
                     float ty = box.Y + (box.Height - digits.GetHeight(g)) / 2f;
                     g.DrawString(prefix, digits, dim, cx, ty, fmt);
-                    g.DrawString(value, digits, ink, cx + nx, ty, fmt);
+                    g.DrawString(value, digits, ink, cx + prefixWidth, ty, fmt);
 
                     if (focused) {            // a slim caret, so there's no box-in-a-box
                         // The caret sits 3 px past the end of the prefix plus the digits typed so
                         // far.
-                        float caret = cx + nx + g.MeasureString(value, digits, 1000, fmt).Width + Theme.ToPixels(3);
+                        float caret = cx + prefixWidth + g.MeasureString(value, digits, 1000, fmt).Width + Theme.ToPixels(3);
                         using (SolidBrush br = new SolidBrush(Theme.Primary))
                             g.FillRectangle(br, caret, box.Y + box.Height * 0.25f, Theme.Scale * 2.2f, box.Height * 0.5f);
                     }

@@ -12,7 +12,7 @@ namespace TelviVan
         /// Logical width; Theme.ToPixels turns it into window pixels, so every other width here is
         /// measured from the scaled value.
         /// </summary>
-        public const float Width0 = 480f;          // logical width; the window scales with DPI
+        public const float LogicalWidth = 480f;    // the window scales with DPI
         private const float HeaderHeight = 66f;
 
         public event EventHandler CollapseRequested;
@@ -41,7 +41,7 @@ namespace TelviVan
             BackColor = Color.White;
             DoubleBuffered = true;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            ClientSize = new Size(Theme.ToPixels(Width0), Theme.ToPixels(560));
+            ClientSize = new Size(Theme.ToPixels(LogicalWidth), Theme.ToPixels(560));
 
             ticker.Interval = 250; // drives the current view's live updates
             // Ticks are skipped while hidden or with no view, so a hidden panel does no per-view
@@ -100,7 +100,7 @@ namespace TelviVan
                 using (Graphics g = CreateGraphics())
                 {
                     Theme.Prepare(g);
-                    float W = Theme.ToPixels(Width0), H = Theme.ToPixels(HeaderHeight);
+                    float W = Theme.ToPixels(LogicalWidth), H = Theme.ToPixels(HeaderHeight);
                     // Layout adds the view's own buttons, so the list is emptied first. Minimize
                     // is added last, so it paints on top and wins hit tests.
                     Current.Buttons.Clear();
@@ -113,8 +113,8 @@ namespace TelviVan
                         Icon = delegate(Graphics gg, RectangleF r, Color c)
                         {
                             using (Pen pen = new Pen(c, Theme.Scale * 2.4f)) { pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round; // dash
-                                float by = r.X + r.Width / 2f, cy = r.Y + r.Height / 2f;
-                                gg.DrawLine(pen, by - Theme.ToPixels(8), cy, by + Theme.ToPixels(8), cy); }
+                                float cx = r.X + r.Width / 2f, cy = r.Y + r.Height / 2f;
+                                gg.DrawLine(pen, cx - Theme.ToPixels(8), cy, cx + Theme.ToPixels(8), cy); }
                         },
                     };
                     Current.Buttons.Add(minimize);

@@ -150,8 +150,8 @@ namespace TelviVan
                 }
                 else
                 {
-                    using (var g2 = new LinearGradientBrush(ava, Theme.Hex("#C98656"), Theme.Strong, 45))
-                        gg.FillEllipse(g2, ava);
+                    using (var gradient = new LinearGradientBrush(ava, Theme.Hex("#C98656"), Theme.Strong, 45))
+                        gg.FillEllipse(gradient, ava);
                     // Up to two leading characters are uppercased with Turkish rules, so "i"
                     // becomes "İ". An empty username falls back to "?".
                     string initials = username.Length > 0
@@ -161,11 +161,10 @@ namespace TelviVan
                                StringAlignment.Center, StringAlignment.Center);
                 }
                 float cx = ava.Right + Theme.ToPixels(12);
-                // This is the width of the text column, from cx to 10 px inside the card's right
-                // edge.
-                float cy = card.Right - cx - Theme.ToPixels(10);
+                // The text column runs from cx to 10 px inside the card's right edge.
+                float tw = card.Right - cx - Theme.ToPixels(10);
                 Theme.Text(gg, "@" + username, Theme.Font(18, Theme.Weight.Bold), Theme.Ink,
-                           new RectangleF(cx, card.Y + Theme.ToPixels(11), cy, Theme.ToPixels(24)),
+                           new RectangleF(cx, card.Y + Theme.ToPixels(11), tw, Theme.ToPixels(24)),
                            StringAlignment.Near, StringAlignment.Center);
                 long num = Json.Num(code, "customerNumber");
                 long here = Json.Num(code, "codesHere");
@@ -173,24 +172,24 @@ namespace TelviVan
                 // mekanda 3. kodu".
                 string note = "Müşteri no " + num + (here > 0 ? " · bu mekanda " + here + ". kodu" : "");
                 Theme.Text(gg, note, Theme.Font(12.5f, Theme.Weight.Regular), Theme.Muted,
-                           new RectangleF(cx, card.Y + Theme.ToPixels(36), cy, Theme.ToPixels(18)),
+                           new RectangleF(cx, card.Y + Theme.ToPixels(36), tw, Theme.ToPixels(18)),
                            StringAlignment.Near, StringAlignment.Center);
 
                 if (rate > 0)
                 {
-                    float y5 = rateY;
+                    float lineY = rateY;
                     if (deal == null)
                     {
                         Theme.Text(gg, "%" + rate, Theme.Font(54, Theme.Weight.Bold), text,
-                                   new RectangleF(pad, y5 - Theme.ToPixels(4), inner, Theme.ToPixels(66)),
+                                   new RectangleF(pad, lineY - Theme.ToPixels(4), inner, Theme.ToPixels(66)),
                                    StringAlignment.Center, StringAlignment.Center);
-                        y5 += Theme.ToPixels(62);
+                        lineY += Theme.ToPixels(62);
                     }
                     string line = deal == null
                         ? "Hesaba %" + rate + " indirim uygulayın"
                         : "Diğer ürünlerde %" + rate + " TorroVo indirimi uygulayın";
                     Theme.Text(gg, line, Theme.Font(deal == null ? 17f : 14.5f, Theme.Weight.Bold),
-                               text, new RectangleF(pad, y5, inner, Theme.ToPixels(26f)),
+                               text, new RectangleF(pad, lineY, inner, Theme.ToPixels(26f)),
                                StringAlignment.Center, StringAlignment.Center);
                 }
             });
@@ -199,11 +198,11 @@ namespace TelviVan
             if (deal != null) y = LayoutDeal(g, pad, inner, y, deal);
 
             string codeText = Json.Str(code, "code") ?? "";
-            string time2 = Clock(Json.Str(code, "usedAt"));
+            string usedTime = Clock(Json.Str(code, "usedAt"));
             float metaY = y;
             painters.Add(delegate(Graphics gg)
             {
-                Theme.Text(gg, "Kod " + codeText + (time2 != "" ? " · " + time2 : "") + " · tek kullanımlık, artık geçmez",
+                Theme.Text(gg, "Kod " + codeText + (usedTime != "" ? " · " + usedTime : "") + " · tek kullanımlık, artık geçmez",
                            Theme.Font(12.5f, Theme.Weight.Regular), Theme.Muted,
                            new RectangleF(pad, metaY, inner, Theme.ToPixels(18)), StringAlignment.Center, StringAlignment.Center);
             });
@@ -292,11 +291,11 @@ namespace TelviVan
                               + (normal > total ? " (normal " + Theme.Price(normal) + ")" : "");
                 Theme.Text(gg, fine, Theme.Font(13f, Theme.Weight.Regular), Theme.Muted,
                            new RectangleF(x, priceY, w, Theme.ToPixels(20f)), StringAlignment.Near, StringAlignment.Center);
-                RectangleF box2 = new RectangleF(x, payY, w, payH);
-                Theme.Fill(gg, box2, Theme.ToPixels(12), wallet ? Theme.MintSoft : Theme.WarnSoft);
-                using (var payPen = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                RectangleF payBox = new RectangleF(x, payY, w, payH);
+                Theme.Fill(gg, payBox, Theme.ToPixels(12), wallet ? Theme.MintSoft : Theme.WarnSoft);
+                using (var payFormat = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 using (var br = new SolidBrush(wallet ? Theme.MintInk : Theme.WarnInk))
-                    gg.DrawString(pay, payFont, br, RectangleF.Inflate(box2, -Theme.ToPixels(12), 0), payPen);
+                    gg.DrawString(pay, payFont, br, RectangleF.Inflate(payBox, -Theme.ToPixels(12), 0), payFormat);
             });
             return y;
         }
