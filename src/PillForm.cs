@@ -37,7 +37,7 @@ namespace TelviVan
 
         private Point downAt, startLocation;
         private bool down, dragging;
-        private bool hotkey;
+        private bool hotkeyRegistered;
         public bool AllowClose;
 
         public PillForm()
@@ -85,24 +85,24 @@ namespace TelviVan
         }
 
         /// <summary>Whether the global hotkey is held. False while something else owns that combination.</summary>
-        public bool HotkeyRegistered { get { return hotkey; } }
+        public bool HotkeyRegistered { get { return hotkeyRegistered; } }
 
         public void RegisterHotkey()
         {
             // This does nothing while the hotkey is held or before a handle exists. A failed
             // attempt leaves the flag false, so it can be called again later.
-            if (hotkey || !IsHandleCreated) return;
+            if (hotkeyRegistered || !IsHandleCreated) return;
             // MOD_NOREPEAT stops a held combination from firing repeatedly. The call returns false
             // while another program owns the combination.
-            hotkey = Native.RegisterHotKey(Handle, HotkeyId, HotkeyModifiers | Native.MOD_NOREPEAT, Hotkey);
+            hotkeyRegistered = Native.RegisterHotKey(Handle, HotkeyId, HotkeyModifiers | Native.MOD_NOREPEAT, Hotkey);
         }
 
         protected override void OnHandleDestroyed(EventArgs e)
         {
             // The hotkey is unregistered before base runs, while Handle still refers to the
             // registered window.
-            if (hotkey) Native.UnregisterHotKey(Handle, HotkeyId);
-            hotkey = false;
+            if (hotkeyRegistered) Native.UnregisterHotKey(Handle, HotkeyId);
+            hotkeyRegistered = false;
             base.OnHandleDestroyed(e);
         }
 
