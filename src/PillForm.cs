@@ -51,9 +51,8 @@ namespace TelviVan
 
         public static Size PixelSize
         {
-            // The window includes the shadow margin on every side. 234 = 214 + 2×10, and 78 = 58 +
-            // 2×10.
-            get { return new Size(Theme.ToPixels(234), Theme.ToPixels(78)); }
+            // The window includes the shadow margin on every side.
+            get { return new Size(Theme.ToPixels(BodyWidth + Shadow * 2), Theme.ToPixels(BodyHeight + Shadow * 2)); }
         }
 
         public static int ShadowMargin
